@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 namespace NestCoop;
 
@@ -110,7 +111,7 @@ internal static class Avatars
             id = from;
             // The relayed copy carries the substituted id and skips the sender, who has no avatar
             // of itself.
-            Net.Broadcast(WritePose(id, feet, head, crouch), false, except: from);
+            Net.Broadcast(WritePose(id, feet, head, crouch), false, exceptPeer: from);
         }
 
         var a = GetOrCreate(id);
@@ -438,7 +439,7 @@ internal static class Avatars
         {
             // Whatever id the sender wrote is replaced, as for poses.
             id = from;
-            Net.Broadcast(WriteInfo(id, name), true, except: from);
+            Net.Broadcast(WriteInfo(id, name), true, exceptPeer: from);
         }
 
         names[id] = name;

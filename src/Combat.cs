@@ -81,7 +81,7 @@ internal static class Combat
     {
         // The guest doesn't move locally. It only moves once the host's broadcast move comes back.
         Net.SendToSession(Net.Write(MsgType.TurretMove,
-            w => { w.Write(pos.x); w.Write(pos.y); w.Write(pos.z); w.Write(dodge); }), important: true);
+            w => { w.Write(pos.x); w.Write(pos.y); w.Write(pos.z); w.Write(dodge); }), reliable: true);
         Overlay.Toast("Asked the host to move the turret", 4f);
     }
 

@@ -119,7 +119,7 @@ internal static class ControlSync
             // nothing.
             if (!float.IsNaN(c.LastSent) && Mathf.Abs(v - c.LastSent) < Epsilon) continue;
             c.LastSent = v;
-            Net.SendToSession(Net.Write(MsgType.ControlValue, w => { w.Write(c.Id); w.Write(v); }), important: false);
+            Net.SendToSession(Net.Write(MsgType.ControlValue, w => { w.Write(c.Id); w.Write(v); }), reliable: false);
             statSent++;
         }
     }
@@ -133,7 +133,7 @@ internal static class ControlSync
         var v = c.Get();
         // Recorded so the periodic send doesn't repeat the value the grab message already carries.
         c.LastSent = v;
-        Net.SendToSession(Net.Write(MsgType.ControlGrab, w => { w.Write(id); w.Write(grabbed); w.Write(v); }), important: true);
+        Net.SendToSession(Net.Write(MsgType.ControlGrab, w => { w.Write(id); w.Write(grabbed); w.Write(v); }), reliable: true);
         if (Mod.DebugLog.Value) Mod.Log.Msg($"ControlSync: {(grabbed ? "grab" : "release")} {id} = {v:0.###}");
     }
 
@@ -282,7 +282,7 @@ internal static class ControlSync
                         heldBy.TryAdd(id, from);
                         c.LastSent = v;
                         // The raw bytes are relayed unchanged to everyone except the sender.
-                        Net.Broadcast(raw, important: false, exceptPeer: from);
+                        Net.Broadcast(raw, reliable: false, exceptPeer: from);
                     }
                 }
                 else if (Net.Role == Role.Host)
@@ -292,7 +292,7 @@ internal static class ControlSync
                     // Keeps the change baseline at the relayed value, so after release the host
                     // only sends again once the value moves.
                     c.LastSent = v;
-                    Net.Broadcast(raw, important: false, exceptPeer: from);
+                    Net.Broadcast(raw, reliable: false, exceptPeer: from);
                 }
                 else if (!c.Dragging) SetTarget(c, v);
                 break;
@@ -322,7 +322,7 @@ internal static class ControlSync
                     // Grab and release values are applied at once, not glided.
                     if (!wheel) Apply(c, v);
                     c.LastSent = v;
-                    Net.Broadcast(raw, important: true, exceptPeer: from);
+                    Net.Broadcast(raw, reliable: true, exceptPeer: from);
                 }
                 else if (!c.Dragging && !wheel) Apply(c, v);
                 // Skipped while dragged locally, so the local drag keeps its own begin/end events.
@@ -421,7 +421,7 @@ internal static class ControlSync
             w.Write(angle); w.Write(desired); w.Write(vel);
             w.Write(ng);
             foreach (var v in elev) w.Write(v);
-        }), important: false);
+        }), reliable: false);
     }
 
     /// Guest: mirror the host's turret simulation; the host's shipped state is

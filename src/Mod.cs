@@ -20,6 +20,9 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
+[assembly: MelonInfo(typeof(NestCoop.Mod), "NestCoop", NestCoop.Mod.Version, "NestCoop")]
+[assembly: MelonGame(null, "IRON NEST")]
+
 namespace NestCoop
 {
     // Fired when a mission is entered or left, so no local code path can
@@ -215,7 +218,7 @@ namespace NestCoop
         public static void OnLocalFinish()
         {
             if (Net.Role != Role.Host || !Net.CanSend) return;
-            Net.Broadcast(Net.Write(MsgType.FinishMission, w => { w.Write((byte)1); }));
+            Net.Broadcast(Net.Write(MsgType.MissionEvent, w => { w.Write((byte)1); }));
             Mod.Log.Msg($"MissionSync: sent FinishMission");
         }
 

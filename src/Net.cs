@@ -219,8 +219,8 @@ namespace NestCoop
             if (Role == Role.Host) transport.Broadcast(data, reliable);
             else transport.Send(hostPeer, data, reliable);
         }
-        internal static void Broadcast(byte[] data, bool reliable, int exceptPeer = -1) => transport?.Broadcast(data, reliable, exceptPeer);
-        internal static void SendTo(int peer, byte[] data, bool reliable) => transport?.Send(peer, data, reliable);
+        internal static void Broadcast(byte[] data, bool reliable = true, int exceptPeer = -1) => transport?.Broadcast(data, reliable, exceptPeer);
+        internal static void SendTo(int peer, byte[] data, bool reliable = true) => transport?.Send(peer, data, reliable);
 
         /// <summary>
         /// The first byte is always the MsgType, which OnReceived reads first. The writer is

@@ -32,7 +32,7 @@ namespace NestCoop
             MissionSaveManager sm = MissionSaveManager.Instance;
             // Only a running mission is captured. In any other phase this returns null, and a
             // resync request gets nothing.
-            if (mm == null || sm == null || mm.CurrentPhase != MissionManager.GamePhase.MissionRunning || mm.CurrentMission == null)
+            if (mm == null || sm == null || mm.CurrentPhase != MissionManager.GamePhase.MissionActive || mm.CurrentMission == null)
                 return null;
 
             // An empty operation id goes out when no operation is set.

@@ -124,7 +124,7 @@ internal static class SteamInvite
             if (pendingStep == 0)
             {
                 Overlay.Toast("Leaving this session to join the Steam invite", 4f);
-                Net.Stop("joining a Steam invite", sendLeave: true);
+                Net.Stop("joining a Steam invite", quiet: false);
             }
             pendingStep++;
             // Gives up after 120 frames of waiting.

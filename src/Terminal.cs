@@ -3,6 +3,7 @@ using Il2CppTMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.Events;
+using Object = UnityEngine.Object;
 namespace NestCoop;
 
 /// <summary>

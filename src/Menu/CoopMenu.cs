@@ -117,7 +117,7 @@ internal static class CoopMenu
     /// names once per read.
     /// </summary>
     public static System.Collections.Generic.IEnumerable<(int id, string name)> Kickable =>
-        Net.Role == Role.Host ? Net.Peers.Select(p => (p.id, name: Avatars.NameOf(p.id))).ToList() : (System.Collections.Generic.IEnumerable<(int, string)>)System.Linq.Enumerable.Empty<(int, string)>();
+        Net.Role == Role.Host ? Net.Peers.Select(p => (p.Id, name: Avatars.NameOf(p.Id))).ToList() : (System.Collections.Generic.IEnumerable<(int, string)>)System.Linq.Enumerable.Empty<(int, string)>();
 
     /// <summary>
     /// -1 means no peer is armed.

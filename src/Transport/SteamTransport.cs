@@ -116,7 +116,7 @@ internal sealed class SteamTransport : ITransport
         Mod.Log.Msg(inGame.Count == 0
             ? "Steam: no friends are playing IRON NEST right now"
             : "Steam: friends in IRON NEST: " + string.Join(", ",
-                inGame.Select(f => $"{f.name} ({f.id})")));
+                inGame.Select(f => $"{f.Name} ({f.Id})")));
         return inGame;
     }
 
@@ -131,7 +131,7 @@ internal sealed class SteamTransport : ITransport
         {
             nextAccept = now + 2f;
             // Accept sessions from friends playing this game.
-            foreach (var f in SteamApi.FriendsInThisGame()) SteamApi.Accept(f.id);
+            foreach (var f in SteamApi.FriendsInThisGame()) SteamApi.Accept(f.Id);
         }
 
         // Until Welcome adds the host as a peer, the joiner resends Hello once a second. It gives
