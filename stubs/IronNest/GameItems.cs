@@ -56,6 +56,14 @@ namespace Il2Cpp
             Attach(surface.transform, local);
         }
 
+        /// <summary>Where the scene puts the item when it loads.</summary>
+        internal void Lay(MonoBehaviour place)
+        {
+            SlotRef = place as ItemSlot; deckRef = place as DraggableItemDeckArea;
+            CurrentLocation = SlotRef != null ? ItemLocation.Slot : ItemLocation.Deck;
+            Attach(place.transform, Vector3.zero);
+        }
+
         void Clear() { SlotRef = null; deckRef = null; surfaceRef = null; IsBeingDragged = false; }
 
         void Attach(Transform parent, Vector3 local)

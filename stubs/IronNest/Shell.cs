@@ -22,6 +22,7 @@ namespace IronNest
         internal static Vector2? PendingMouse;
         static readonly Dictionary<string, Action<string[]>> commands = new();
         static Component dragging;
+        static int dragFrame;
         static readonly Queue<float> dragValues = new();
 
         static void Say(string s) { lock (typeof(MelonLogger)) { Console.WriteLine(s); MelonLogger.LatestLog?.WriteLine(s); } }
@@ -43,18 +44,19 @@ namespace IronNest
             };
             commands["screen"] = _ => Screen();
             commands["state"] = _ => State();
-            commands["click"] = a => Aim(Find(a[0]).transform);
+            commands["click"] = a => Aim(Find(a, out _).transform);
             commands["drag"] = a =>
             {
-                var c = Control(Find(a[0]));
+                var c = Control(Find(a, out var values));
                 Aim(c.transform);
                 dragging = c;
+                dragFrame = Engine.Frame;
                 dragValues.Clear();
-                foreach (var v in a.Skip(1)) dragValues.Enqueue(F(v));
+                foreach (var v in values) dragValues.Enqueue(F(v));
             };
             commands["let"] = a =>
             {
-                var c = Control(Find(a[0]));
+                var c = Control(Find(a, out _));
                 if (c is DialInteractable d && d.IsDragging) d.EndDialDrag();
                 if (c is LinearSliderInteractable s && s.IsDragging) s.EndSliderDrag();
                 if (dragging == c) { dragging = null; dragValues.Clear(); }
@@ -99,20 +101,22 @@ namespace IronNest
                 fm.SetEntityState(e, Enum.Parse<MapEntityStates>(a[1], true));
             };
             commands["move"] = a => Turret().MoveTurret(new Vector3(F(a[0]), F(a[1]), F(a[2])), a.Length > 3 && a[3] == "dodge");
-            commands["valve"] = a => Find(a[0]).GetComponent<ValveController>().Damage(F(a[1]));
-            commands["reload"] = a => Find(a[0]).GetComponent<ArtilleryReloadController>().SetState(int.Parse(a[1]), true, true);
+            commands["valve"] = a => Find(a, out var r).GetComponent<ValveController>().Damage(F(r[0]));
+            commands["reload"] = a => Find(a, out var r).GetComponent<ArtilleryReloadController>().SetState(int.Parse(r[0]), true, true);
             commands["item"] = a =>
             {
-                var item = Find(a[0]).GetComponent<DraggableItem>();
-                switch (a[1])
+                var item = Find(a, out a).GetComponent<DraggableItem>();
+                string[] xz = null;
+                var target = a.Length > 1 ? Find(a[1..], out xz) : null;
+                switch (a[0])
                 {
-                    case "deck": item.MoveToDeck(Find(a.Length > 2 ? a[2] : "Items/Card Deck").GetComponent<DraggableItemDeckArea>()); break;
-                    case "slot": item.MoveToSlot(Find(a.Length > 2 ? a[2] : "Items/Shell Slot").GetComponent<ItemSlot>()); break;
+                    case "deck": item.MoveToDeck((target ?? Find("Items/Card Deck")).GetComponent<DraggableItemDeckArea>()); break;
+                    case "slot": item.MoveToSlot((target ?? Find("Items/Shell Slot")).GetComponent<ItemSlot>()); break;
                     case "clipboard": item.HandlePickedUpToClipboard(); break;
                     case "surface":
                         item.BeginDrag();
-                        var pos = a.Length > 4 ? new Vector3(F(a[3]), 0f, F(a[4])) : Vector3.zero;
-                        item.PlaceOn(Find(a.Length > 2 ? a[2] : "Items/Map Table").GetComponent<DragSurface>(), pos);
+                        var pos = xz?.Length > 1 ? new Vector3(F(xz[0]), 0f, F(xz[1])) : Vector3.zero;
+                        item.PlaceOn((target ?? Find("Items/Map Table")).GetComponent<DragSurface>(), pos);
                         item.EndDragFromManager();
                         break;
                     default: throw new ArgumentException("deck, surface, slot or clipboard");
@@ -162,7 +166,7 @@ namespace IronNest
         /// <summary>The hand on a dragged control: one value a frame while it is held.</summary>
         internal static void FrameWork()
         {
-            if (dragging == null || dragValues.Count == 0) return;
+            if (dragging == null || dragValues.Count == 0 || Engine.Frame == dragFrame) return;
             if (dragging is DialInteractable d && d.IsDragging) d.DragTo(dragValues.Dequeue());
             else if (dragging is LinearSliderInteractable s && s.IsDragging) s.SetSliderValue(dragValues.Dequeue());
             else { Say($"[game] {dragging.name} is not held; drag values dropped"); dragValues.Clear(); dragging = null; }
@@ -189,8 +193,18 @@ namespace IronNest
         static TurretController Turret() => Assets<TurretController>().First();
         static FirstPersonController Player() => Assets<FirstPersonController>().First();
 
+        /// <summary>The object named by the longest run of leading words that is a path; the words after it are handed back.</summary>
+        static GameObject Find(string[] words, out string[] rest)
+        {
+            for (int k = words.Length; k > 0; k--)
+                if (TryFind(string.Join(" ", words[..k])) is { } go) { rest = words[k..]; return go; }
+            throw new ArgumentException("nothing at " + string.Join(" ", words));
+        }
+
+        internal static GameObject Find(string path) => TryFind(path) ?? throw new ArgumentException("nothing at " + path);
+
         /// <summary>"Scene:Root/Child" or "Root/Child" searched in every loaded scene.</summary>
-        internal static GameObject Find(string path)
+        static GameObject TryFind(string path)
         {
             int colon = path.IndexOf(':');
             var scenes = colon > 0 ? SceneManager.Scenes.Where(s => s.Name == path[..colon]) : SceneManager.Scenes.Append(SceneManager.DontDestroy);
@@ -202,7 +216,7 @@ namespace IronNest
                     var t = parts.Length == 1 ? root.transform : root.transform.Find(string.Join("/", parts.Skip(1)));
                     if (t != null) return t.gameObject;
                 }
-            throw new ArgumentException("nothing at " + path);
+            return null;
         }
 
         static Component Control(GameObject go) =>

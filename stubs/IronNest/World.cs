@@ -211,7 +211,7 @@ namespace IronNest
             Make("Mesh", item.transform).AddComponent<MeshRenderer>();
             item.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.1f, 0.01f, 0.15f);
             if (id != null) item.gameObject.AddComponent<MissionSaveIdentity>().Id = id;
-            if (deck != null) item.MoveToDeck(deck); else item.MoveToSlot(slot);
+            item.Lay(deck != null ? deck : slot);
             return item;
         }
     }
