@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 
 namespace MelonLoader
@@ -199,6 +200,10 @@ namespace MelonLoader
                 var asm = Assembly.LoadFrom(file);
                 var info = asm.GetCustomAttribute<MelonInfoAttribute>();
                 if (info == null) continue;
+                // Native libraries the mod imports (steam_api64) lie beside the game's program, where
+                // Windows would find them; .NET on its own looks only in the runtime's and the mod's folders.
+                NativeLibrary.SetDllImportResolver(asm, (name, _, _) =>
+                    NativeLibrary.TryLoad(Path.Combine(AppContext.BaseDirectory, "lib" + name + ".so"), out var h) ? h : 0);
                 if (!asm.GetCustomAttributes<MelonGameAttribute>().Any(g => g.Matches(game)))
                 {
                     MelonLogger.Write("MelonLoader", "WARNING", $"{info.Name} is not for {game}; skipped");
