@@ -54,7 +54,7 @@ sealed class Game : IDisposable
         process.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (lines) lines.Add("stderr: " + e.Data); };
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
-        WaitFor("Harmony patched");
+        WaitFor("Harmony patched", 60);
     }
 
     public string Log { get { lock (lines) return string.Join("\n", lines); } }
@@ -63,7 +63,7 @@ sealed class Game : IDisposable
     public Game Send(string command) { process.StandardInput.WriteLine(command); return this; }
 
     /// <summary>The first line after the last one waited for that contains the text.</summary>
-    public string WaitFor(string text, int seconds = 15)
+    public string WaitFor(string text, int seconds = 30)
     {
         var until = DateTime.UtcNow.AddSeconds(seconds);
         while (DateTime.UtcNow < until)

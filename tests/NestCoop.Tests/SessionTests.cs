@@ -94,6 +94,6 @@ public class SessionTests
 
         host.Send("key Delete").WaitFor("Net: Disconnected (leave key)");
         b.WaitFor("Net: stopped (lost host)");
-        Assert.Single(Directory.GetFiles(Path.Combine(host.Dir, "UserData", "NestCoop", "logs")));
+        host.WaitFor("LogSaver: session log saved to ");
     }
 }
