@@ -314,6 +314,9 @@ internal static class ControlSync
                     && heldBy.TryGetValue(id, out var owner) && owner != from) break;
                 var wheel = IsTraverseWheel(c);
                 if (wheel) OnRemoteTraverseValue(v);
+                // The value below is applied at once, so a glide still running would pull it back
+                // to an older Target.
+                c.Smoothing = false;
                 if (Net.Role == Role.Host)
                 {
                     // A grab overwrites the holder, which was already checked above. A release

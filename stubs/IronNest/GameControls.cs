@@ -213,9 +213,9 @@ namespace Il2Cpp
         public bool Toggled, FocusLost;
         void Awake() => Instance = this;
         public void RequestPause() { Requests++; Apply(); }
-        public void ReleasePause() { Requests = Math.Max(0, Requests - 1); Apply(); }
+        public void ReleasePause() { Requests--; Apply(); }
         public void RequestGlobalPause() { GlobalRequests++; Apply(); }
-        public void ReleaseGlobalPause() { GlobalRequests = Math.Max(0, GlobalRequests - 1); Apply(); }
+        public void ReleaseGlobalPause() { GlobalRequests--; Apply(); }
         public void TogglePause() { Toggled = !Toggled; Apply(); }
         public void OnApplicationFocus(bool hasFocus) { FocusLost = !hasFocus; Apply(); }
         void Apply() => Time.timeScale = Requests > 0 || GlobalRequests > 0 || Toggled || FocusLost ? 0f : 1f;

@@ -211,11 +211,21 @@ namespace IronNest
             if (colon > 0) path = path[(colon + 1)..];
             var parts = path.Split('/');
             foreach (var s in scenes)
-                foreach (var root in s.Roots.Where(r => !r.destroyed && r.name == parts[0]))
-                {
-                    var t = parts.Length == 1 ? root.transform : root.transform.Find(string.Join("/", parts.Skip(1)));
-                    if (t != null) return t.gameObject;
-                }
+                if (Walk(s.Roots.Where(r => !r.destroyed).Select(r => r.transform), parts, 0) is { } t) return t.gameObject;
+            return null;
+        }
+
+        /// <summary>The path's rest below one level; "Name#n" is the nth of that name, as `state` shows it.</summary>
+        static Transform Walk(IEnumerable<Transform> level, string[] parts, int k)
+        {
+            string name = parts[k];
+            int hash = name.LastIndexOf('#'), n = -1;
+            if (hash > 0 && int.TryParse(name[(hash + 1)..], out n)) name = name[..hash]; else n = -1;
+            var matches = level.Where(t => t.name == name);
+            if (n >= 0) matches = matches.Skip(n).Take(1);
+            foreach (var t in matches.ToList())
+                if (k == parts.Length - 1) return t;
+                else if (Walk(t.children, parts, k + 1) is { } found) return found;
             return null;
         }
 

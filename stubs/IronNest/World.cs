@@ -148,6 +148,8 @@ namespace IronNest
             }
             var fuse = Make("Fuse Dial", turret.transform).AddComponent<DialInteractable>();
             fuse.minOutputValue = 0f; fuse.maxOutputValue = 10f;
+            Clicks(fuse.OnGrab, fuse.OnRelease, "Fuse Dial");
+            Clicks(lever.OnGrab, lever.OnRelease, "Elevation Lever");
             Make("Reload Lever", turret.transform).AddComponent<ArtilleryReloadController>();
             Make("Stove", turret.transform).AddComponent<ArtilleryReloadController>().StateCount = 3;
             var valves = Make("Valves", turret.transform);
@@ -203,6 +205,13 @@ namespace IronNest
             op1.Missions.Add(new MissionGraph { name = "Crossing", MissionID = "M2", EntityCount = 5 });
             var op2 = new OperationGraph { name = "Operation Hammer", OperationID = "OP2" };
             op2.Missions.Add(new MissionGraph { name = "Harbour", MissionID = "M3", EntityCount = 6 });
+        }
+
+        /// <summary>The sound a control makes when a hand takes or leaves it.</summary>
+        static void Clicks(UnityEngine.Events.UnityEvent grab, UnityEngine.Events.UnityEvent release, string name)
+        {
+            grab.AddListener(() => System.Console.WriteLine($"[game] {name}: grab click"));
+            release.AddListener(() => System.Console.WriteLine($"[game] {name}: release click"));
         }
 
         static DraggableItem Item(string name, string id, DraggableItemDeckArea deck, ItemSlot slot)
