@@ -172,7 +172,9 @@ namespace MelonLoader
                 foreach (var kv in g) sb.AppendLine($"{kv.Key.key} = {kv.Value}");
                 sb.AppendLine();
             }
-            File.WriteAllText(FilePath, sb.ToString());
+            // Written whole and moved into place, so a reader never sees a half-written file.
+            File.WriteAllText(FilePath + ".tmp", sb.ToString());
+            File.Move(FilePath + ".tmp", FilePath, true);
         }
 
         internal static MelonPreferences_Entry Find(string identifier) =>

@@ -308,7 +308,7 @@ namespace IronNest
             sb.AppendLine($"  leaderboard: optOut={LeaderboardManager.Instance.get_OptOut()} submits={SteamLeaderboardScoreController.Instance.Submits}");
             sb.AppendLine($"  actions: {string.Join(", ", InputAction.All.Where(a => a.enabled).Select(a => a.actionMap.name + "/" + a.name))}");
             var term = Assets<GameObject>().FirstOrDefault(g => g.name == "NestCoop Terminal" && g.transform.parent != null && g.transform.parent.name == ".Collider.008");
-            sb.AppendLine($"  terminal: {(term == null ? "none" : term.activeInHierarchy ? "shown at " + term.transform.position : "hidden")}");
+            sb.AppendLine($"  terminal: {(term == null ? "none" : term.activeInHierarchy ? "shown at " + term.transform.position : "hidden")}{(term == null ? "" : $" parts=[{string.Join(", ", term.transform.children.Select(c => c.name + (c.GetComponent<TMP_Text>() is { } l ? " '" + l.text + "'" : "")))}]")}");
             Say(sb.ToString().TrimEnd());
         }
     }

@@ -89,6 +89,7 @@ sealed class Game : IDisposable
     {
         Send(command);
         WaitFor("> " + command);
+        WaitFor(command + ":"); cursor--; // its header, past any log line printed in between
         Thread.Sleep(100);
         var sb = new StringBuilder();
         lock (lines)
