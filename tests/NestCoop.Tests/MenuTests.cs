@@ -32,11 +32,11 @@ public class MenuTests
         guest.Send("key Backquote").Send("ui Join localhost").WaitFor("Connected to host");
         host.WaitFor("player 1 is 'Bob'");
         guest.Send("wait 20");
-        Assert.Contains("pad Resync from host", guest.Block("screen"));
+        Has(guest.Block("screen"), "pad Leave session", "pad Resync from host");
 
         host.Send("wait 20").Send("ui Kick Bob").WaitFor("clicked kick 1 (armed)");
         host.Send("wait 20");
-        Assert.Contains("pad Click again to kick Bob", host.Block("screen"));
+        Has(host.Block("screen"), "pad Leave session", "pad Click again to kick Bob");
         Assert.True(guest.Never("removed you", 0.3));
         host.Send("ui Click again to kick Bob").WaitFor("Removed Bob from the session");
         guest.WaitFor("Host removed you from the session");
