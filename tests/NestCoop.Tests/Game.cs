@@ -93,7 +93,7 @@ sealed class Game : IDisposable
         Thread.Sleep(100);
         var sb = new StringBuilder();
         lock (lines)
-            for (int i = lines.FindIndex(cursor, l => l.StartsWith(command + ":")); i >= 0 && i < lines.Count && (lines[i].StartsWith(command + ":") || lines[i].StartsWith("  ")); i++)
+            for (int i = cursor; i < lines.Count && (lines[i].StartsWith(command + ":") || lines[i].StartsWith("  ")); i++)
                 sb.AppendLine(lines[i]);
         return sb.ToString();
     }
