@@ -213,8 +213,8 @@ namespace MelonLoader
                 Mods.Add(mod);
             }
             foreach (var m in Mods) Call(m, x => x.OnInitializeMelon());
-            foreach (var m in Mods) Call(m, x => x.OnLateInitializeMelon());
             MelonPreferences.Save();
+            foreach (var m in Mods) Call(m, x => x.OnLateInitializeMelon());
         }
 
         /// <summary>A mod's exception is logged, as MelonLoader does, and never stops the game.</summary>

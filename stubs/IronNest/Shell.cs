@@ -289,7 +289,7 @@ namespace IronNest
             {
                 var where = (Component)i.SlotRef ?? (Component)i.deckRef ?? i.surfaceRef;
                 bool visible = i.GetComponentsInChildren<Renderer>(true).All(r => r.enabled);
-                sb.AppendLine($"  item {i.name} loc={i.CurrentLocation} container={(where != null ? where.name : "-")} pos={i.transform.localPosition} visible={visible}");
+                sb.AppendLine($"  item {PathOf(i.transform)} loc={i.CurrentLocation} container={(where != null ? where.name : "-")} pos={i.transform.localPosition} visible={visible}");
             }
             var p = Player();
             sb.AppendLine($"  player: pos={p.transform.position} crouched={p.isCrouched} frozen={p.Frozen}");
@@ -297,7 +297,7 @@ namespace IronNest
             {
                 var tag = a.GetComponentsInChildren<TextMeshPro>(true).FirstOrDefault();
                 var head = a.transform.Find("Head") ?? a.transform.Find("Sphere");
-                var tint = a.GetComponentsInChildren<MeshRenderer>(true).Select(r => r.sharedMaterial).FirstOrDefault(m => m != null && m.colors.ContainsKey("_BaseColor") && m.name != "shared");
+                var tint = a.GetComponentsInChildren<MeshRenderer>(true).OrderBy(r => r.name != "Head Band").Select(r => r.sharedMaterial).FirstOrDefault(m => m != null && m.colors.ContainsKey("_BaseColor"));
                 sb.AppendLine($"  avatar {a.name} name={tag?.text ?? "-"} color={tint?.GetColor("_BaseColor").ToString() ?? "-"} pos={a.transform.position} head={V(head?.localPosition.y ?? 0)} model={(a.transform.Find("Head")?.childCount > 0 ? "head" : "capsule")}");
             }
             var cm = Assets<DynamicCursorManager>().First();

@@ -89,12 +89,27 @@ sealed class Game : IDisposable
     {
         Send(command);
         WaitFor("> " + command);
-        Thread.Sleep(100);
-        var sb = new StringBuilder();
-        lock (lines)
-            for (int i = cursor; i < lines.Count && (lines[i].StartsWith(command + ":") || lines[i].StartsWith("  ")); i++)
-                sb.AppendLine(lines[i]);
-        return sb.ToString();
+        // The mod may log a line between the echo and the block, and a busy machine may be slow to
+        // print it: read until the block has come and stopped growing.
+        string block = "", last = null;
+        for (var until = DateTime.UtcNow.AddSeconds(15); (block == "" || block != last) && DateTime.UtcNow < until;)
+        {
+            Thread.Sleep(100);
+            var sb = new StringBuilder();
+            lock (lines)
+                for (int i = lines.FindIndex(cursor, l => l.StartsWith(command + ":")); i >= 0 && i < lines.Count && (lines[i].StartsWith(command + ":") || lines[i].StartsWith("  ")); i++)
+                    sb.AppendLine(lines[i]);
+            (last, block) = (block, sb.ToString());
+        }
+        return block;
+    }
+
+    /// <summary>Stops the game's process for a while, as a hung game would be, then lets it run on.</summary>
+    public void Freeze(double seconds)
+    {
+        Process.Start("kill", $"-STOP {process.Id}")!.WaitForExit();
+        Thread.Sleep(TimeSpan.FromSeconds(seconds));
+        Process.Start("kill", $"-CONT {process.Id}")!.WaitForExit();
     }
 
     public void Dispose()
