@@ -90,12 +90,26 @@ sealed class Game : IDisposable
         Send(command);
         WaitFor("> " + command);
         WaitFor(command + ":"); cursor--; // its header, past any log line printed in between
-        Thread.Sleep(100);
-        var sb = new StringBuilder();
-        lock (lines)
-            for (int i = cursor; i < lines.Count && (lines[i].StartsWith(command + ":") || lines[i].StartsWith("  ")); i++)
-                sb.AppendLine(lines[i]);
-        return sb.ToString();
+        // A busy machine may be slow to print the rest: read until the block stops growing.
+        string block = "", last = null;
+        for (var until = DateTime.UtcNow.AddSeconds(15); block != last && DateTime.UtcNow < until;)
+        {
+            Thread.Sleep(100);
+            var sb = new StringBuilder();
+            lock (lines)
+                for (int i = cursor; i < lines.Count && (lines[i].StartsWith(command + ":") || lines[i].StartsWith("  ")); i++)
+                    sb.AppendLine(lines[i]);
+            (last, block) = (block, sb.ToString());
+        }
+        return block;
+    }
+
+    /// <summary>Stops the game's process for a while, as a hung game would be, then lets it run on.</summary>
+    public void Freeze(double seconds)
+    {
+        Process.Start("kill", $"-STOP {process.Id}")!.WaitForExit();
+        Thread.Sleep(TimeSpan.FromSeconds(seconds));
+        Process.Start("kill", $"-CONT {process.Id}")!.WaitForExit();
     }
 
     public void Dispose()
