@@ -78,7 +78,7 @@ public class SteamTests
         a.Send("set MaxPlayers 4");
         b.Send("key End").WaitFor("Connected to host");
         a.WaitFor("Avatars: player 1 is 'Bob'");
-        a.Send("key Backquote").Send("wait 30").Send("ui Kick Bob").Send("wait 2").Send("ui Click again to kick Bob");
+        a.Send("key Backquote").Send("wait 30").Send("ui Kick Bob").Send("wait 30").Send("ui Click again to kick Bob");
         Assert.Contains("removed you", b.WaitFor("Net: couldn't join:"));
         Assert.Contains("removed you", b.Send("key End").WaitFor("Net: couldn't join:"));
 
