@@ -35,6 +35,7 @@ namespace Il2Cpp
         public float X, Z;
         public MapEntityStates State;
         public int Health, Armour;
+        public MapEntity Copy() => (MapEntity)MemberwiseClone();
         public override string ToString() => $"{ID} {Kind} at ({X:0},{Z:0}) {State} hp={Health} armour={Armour}";
     }
 
@@ -111,7 +112,7 @@ namespace Il2Cpp
         {
             var fm = FireMission.Instance;
             var data = new MissionSaveData { OperationID = mm.CurrentOperation?.OperationID, MissionID = mm.CurrentMission?.MissionID, Hash = hash, Seed = fm?.seed ?? 0 };
-            if (fm != null) data.Entities = fm.Entities.items.Values.Select(e => new MapEntity { ID = e.ID, Kind = e.Kind, X = e.X, Z = e.Z, State = e.State, Health = e.Health, Armour = e.Armour }).ToList();
+            if (fm != null) data.Entities = fm.Entities.items.Values.Select(e => e.Copy()).ToList();
             foreach (var item in UnityEngine.Object.FindObjectsByType<DraggableItem>(FindObjectsInactive.Include, FindObjectsSortMode.None))
                 if (item.GetComponent<MissionSaveIdentity>() is { } id && CaptureDraggableSurfaceState(item) is { } st) data.Items[id.Id] = st;
             return data;
@@ -124,7 +125,7 @@ namespace Il2Cpp
             {
                 fm.seed = data.Seed;
                 fm.Entities.Clear();
-                foreach (var e in data.Entities) fm.Entities[e.ID] = e;
+                foreach (var e in data.Entities) fm.Entities[e.ID] = e.Copy();
             }
             var surfaces = UnityEngine.Object.FindObjectsByType<DragSurface>(FindObjectsInactive.Include, FindObjectsSortMode.None);
             foreach (var item in UnityEngine.Object.FindObjectsByType<DraggableItem>(FindObjectsInactive.Include, FindObjectsSortMode.None))
