@@ -12,7 +12,8 @@ public class MissionRuleTests
     public MissionRuleTests()
     {
         InProcess.Init();
-        MelonLoader.Utils.MelonEnvironment.GameRootDirectory = Directory.CreateTempSubdirectory("nestcoop-").FullName;
+        if (MelonLoader.Utils.MelonEnvironment.GameRootDirectory == ".") // session logs go to a game folder, not the test's
+            MelonLoader.Utils.MelonEnvironment.GameRootDirectory = Directory.CreateTempSubdirectory("nestcoop-").FullName;
     }
 
     static MissionGraph M1 => IronNest.Engine.Live.OfType<MissionGraph>().First(m => m.MissionID == "M1");
