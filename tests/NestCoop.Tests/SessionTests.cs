@@ -14,7 +14,6 @@ public class SessionTests
         g.WaitFor("SteamInvite: listening");
         Assert.Contains("NestCoop 0.9.10 loaded (key NestCoop|0.9.10|", g.Log);
         Assert.Contains("Harmony patched 53 methods.", g.Log);
-        g.Send("wait 1").WaitFor("> wait 1"); // frames run once the loader has saved the preferences
         string cfg = File.ReadAllText(Path.Combine(g.Dir, "UserData", "MelonPreferences.cfg"));
         Assert.Contains("PlayerName = \"Ada\"", cfg);
         Assert.Contains("MenuStyle = \"Game\"", cfg);
