@@ -55,6 +55,7 @@ sealed class Game : IDisposable
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         WaitFor("Harmony patched", 60);
+        Send("wait 1").WaitFor("> wait 1", 60); // the scenes are loaded once frames run
     }
 
     public string Log { get { lock (lines) return string.Join("\n", lines); } }

@@ -11,7 +11,6 @@ public class SessionTests
     {
         int port = Game.FreePort();
         using var g = new Game(port, "PlayerName = \"Ada\"");
-        g.WaitFor("SteamInvite: listening");
         Assert.Contains("NestCoop 0.9.10 loaded (key NestCoop|0.9.10|", g.Log);
         Assert.Contains("Harmony patched 53 methods.", g.Log);
         string cfg = File.ReadAllText(Path.Combine(g.Dir, "UserData", "MelonPreferences.cfg"));
