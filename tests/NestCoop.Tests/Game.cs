@@ -55,7 +55,9 @@ sealed class Game : IDisposable
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         WaitFor("Harmony patched", 60);
+        int loaded = cursor;
         Send("wait 1").WaitFor("> wait 1", 60); // the scenes are loaded once frames run
+        cursor = loaded;
     }
 
     public string Log { get { lock (lines) return string.Join("\n", lines); } }
