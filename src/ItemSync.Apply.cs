@@ -33,7 +33,6 @@ namespace NestCoop
                 }
                 if (Mod.DebugLog.Value) Mod.Log.Msg($"ItemSync: applied {id} {LocName(loc)} {container}");
             }
-            catch (Exception ex) { Mod.Log.Warning("ItemSync: couldn't place " + id + ": " + ex.Message); }
             finally { Net.ApplyingRemote = false; }
         }
     }

@@ -17,7 +17,6 @@ namespace Il2CppInterop.Runtime.InteropTypes
         [Newtonsoft.Json.JsonIgnore] public IntPtr Pointer => pointer;
         internal void Repoint() => pointer = NewPointer();
         public T TryCast<T>() where T : class => this as T;
-        public T Cast<T>() where T : class => (T)(object)this;
     }
 }
 
@@ -27,8 +26,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     {
         readonly T[] items;
         public Il2CppReferenceArray(T[] items) { this.items = items; }
-        public int Length => items.Length;
-        public T this[int i] { get => items[i]; set => items[i] = value; }
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)items).GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
         public static implicit operator Il2CppReferenceArray<T>(T[] a) => new Il2CppReferenceArray<T>(a);
@@ -60,7 +57,6 @@ namespace Il2CppSystem
         Type(System.Type t) { Sys = t; }
         internal static Type From(System.Type t) => t == null ? null : new Type(t);
         public string Name => Sys.Name;
-        public string FullName => Namespace == "" ? Name : Namespace + "." + Name;
         public string Namespace
         {
             get
@@ -78,7 +74,6 @@ namespace Il2CppSystem
             var p = Sys.GetProperty(name, SR.BindingFlags.Public | SR.BindingFlags.Instance);
             return p == null ? null : new Reflection.PropertyInfo(p);
         }
-        public override string ToString() => FullName;
     }
 
     /// <summary>A boxed plain value (string, number) handed back by reflection.</summary>

@@ -81,7 +81,6 @@ namespace MelonLoader
     public class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
         public T Value { get; set; }
-        public T DefaultValue { get; internal set; }
 
         internal override string Format() => Value switch
         {
@@ -116,7 +115,7 @@ namespace MelonLoader
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null,
             string description = null, bool is_hidden = false, bool dont_save_default = false)
         {
-            var e = new MelonPreferences_Entry<T> { Identifier = identifier, Description = description, DefaultValue = default_value, Value = default_value };
+            var e = new MelonPreferences_Entry<T> { Identifier = identifier, Description = description, Value = default_value };
             if (MelonPreferences.Loaded.TryGetValue((Identifier, identifier), out var raw) && !e.Parse(raw))
                 MelonLogger.Write("MelonLoader", "WARNING", $"Preference {Identifier}.{identifier}: can't read '{raw}', using the default");
             Entries.Add(e);
@@ -220,8 +219,8 @@ namespace MelonLoader
                 Mods.Add(mod);
             }
             foreach (var m in Mods) Call(m, x => x.OnInitializeMelon());
-            MelonPreferences.Save();
             foreach (var m in Mods) Call(m, x => x.OnLateInitializeMelon());
+            MelonPreferences.Save();
         }
 
         /// <summary>A mod's exception is logged, as MelonLoader does, and never stops the game.</summary>

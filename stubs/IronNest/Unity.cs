@@ -147,7 +147,7 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => parentT; set => SetParent(value, true); }
+        public Transform parent => parentT;
         public Transform root => parentT == null ? this : parentT.root;
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
@@ -189,8 +189,6 @@ namespace UnityEngine
             for (var t = this; t != null; t = t.parentT) if (t == p) return true;
             return false;
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -415,7 +413,6 @@ namespace UnityEngine.SceneManagement
         public static int sceneCount => Scenes.Count;
         public static Scene GetSceneAt(int i) => new(Scenes[i]);
         public static Scene GetSceneByName(string name) => new(Scenes.FirstOrDefault(s => s.Name == name));
-        public static Scene GetActiveScene() => new(Active);
     }
 }
 

@@ -106,8 +106,7 @@ namespace UnityEngine.InputSystem
     public struct InputBinding
     {
         public string path { get; set; }
-        public string overridePath { get; set; }
-        public string effectivePath => overridePath ?? path;
+        public string effectivePath => path;
     }
 
     public struct ReadOnlyArray<T>

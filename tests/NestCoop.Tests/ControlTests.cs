@@ -5,63 +5,44 @@ public class ControlTests
 {
     const string Scene = "Master Turret Scene:";
 
-    /// <summary>A host and joined guests on one port, all with DebugLog on.</summary>
-    static Game[] Session(int guests)
-    {
-        int port = Game.FreePort();
-        var games = Enumerable.Range(0, guests + 1).AsParallel().AsOrdered().Select(_ => new Game(port, "DebugLog = true")).ToArray();
-        games[0].Send("key Home").WaitFor("Hosting on");
-        for (int i = 1; i <= guests; i++)
-        {
-            games[i].Send("key End").WaitFor("Connected to host");
-            games[0].WaitFor($"Guest #{i} joined");
-        }
-        return games;
-    }
-
-    static void End(Game[] games) { foreach (var g in games) g.Dispose(); }
+    const string Debug = "DebugLog = true";
 
     /// <summary>The state line starting with the prefix, once it contains the text (within 10 s).</summary>
     static void Settle(Game g, string prefix, string text)
     {
-        string line = "";
-        for (int i = 0; i < 50 && !line.Contains(text); i++)
-            line = g.Block("state").Split('\n').FirstOrDefault(l => l.StartsWith("  " + prefix)) ?? "";
-        Assert.Contains(text, line);
+        string Line(string state) => state.Split('\n').FirstOrDefault(l => l.StartsWith("  " + prefix)) ?? "";
+        Assert.Contains(text, Line(g.StateWhen(s => Line(s).Contains(text))));
     }
 
     [Fact]
     public void ButtonPressesReachEveryoneWithThePressersOutcome()
     {
-        var (g, host, guest, guest2) = (Session(2), 0, 1, 2);
-        try
-        {
-            g[host].Send("click Turret/Panel/Fire Button");
-            string sent = g[host].WaitFor("Net: sent press " + Scene + "Turret/Panel/Fire Button");
-            string outcome = sent[sent.LastIndexOf('(')..];
-            g[guest].WaitFor("Net: applied press " + Scene + "Turret/Panel/Fire Button " + outcome);
-            g[guest2].WaitFor("Net: applied press " + Scene + "Turret/Panel/Fire Button " + outcome);
+        using var s = new Session(Debug, Debug, Debug);
+        var (g, host, guest, guest2) = (s.Games, 0, 1, 2);
+        g[host].Send("click Turret/Panel/Fire Button");
+        string sent = g[host].WaitFor("Net: sent press " + Scene + "Turret/Panel/Fire Button");
+        string outcome = sent[sent.LastIndexOf('(')..];
+        g[guest].WaitFor("Net: applied press " + Scene + "Turret/Panel/Fire Button " + outcome);
+        g[guest2].WaitFor("Net: applied press " + Scene + "Turret/Panel/Fire Button " + outcome);
 
-            // A guest's press is relayed by the host, and never rolls a malfunction.
-            for (int i = 0; i < 8; i++) g[guest].Send("click Turret/Panel/Fire Button");
-            for (int i = 0; i < 8; i++)
-                Assert.EndsWith("(None)", g[guest2].WaitFor("Net: applied press " + Scene + "Turret/Panel/Fire Button"));
+        // A guest's press is relayed by the host, and never rolls a malfunction.
+        for (int i = 0; i < 8; i++) g[guest].Send("click Turret/Panel/Fire Button");
+        for (int i = 0; i < 8; i++)
+            Assert.EndsWith("(None)", g[guest2].WaitFor("Net: applied press " + Scene + "Turret/Panel/Fire Button"));
 
-            g[host].Send("click Record Player/Play Button").Send("click Turret/Panel/Light Switch#1");
-            g[host].WaitFor("OnClickDown " + Scene + "Record Player/Play Button");
-            g[guest].WaitFor("Net: applied press " + Scene + "Turret/Panel/Light Switch#1 (None)");
-            Assert.DoesNotContain("Record Player", g[guest].Log);
-            Assert.Contains("button Turret/Panel/Light Switch#1 active=True", g[guest].Block("state"));
-        }
-        finally { End(g); }
+        g[host].Send("click Record Player/Play Button").Send("click Turret/Panel/Light Switch#1");
+        g[host].WaitFor("OnClickDown " + Scene + "Record Player/Play Button");
+        g[guest].WaitFor("Net: applied press " + Scene + "Turret/Panel/Light Switch#1 (None)");
+        Assert.DoesNotContain("Record Player", g[guest].Log);
+        Assert.Contains("button Turret/Panel/Light Switch#1 active=True", g[guest].Block("state"));
     }
 
     [Fact]
     public void ReloadStatesFollowTheHostAndReachALateGuest()
     {
         int port = Game.FreePort();
-        using var host = new Game(port, "DebugLog = true");
-        using var guest = new Game(port, "DebugLog = true");
+        using var host = new Game(port, Debug);
+        using var guest = new Game(port, Debug);
         host.Send("key Home").Send("reload Turret/Stove 2").WaitFor("sent reload state");
         guest.Send("key End").WaitFor("reload " + Scene + "Turret/Stove corrected 0 -> 2 (host)");
         guest.Send("reload Turret/Reload Lever 1").WaitFor("Turret/Reload Lever 0 -> 1");
@@ -74,52 +55,46 @@ public class ControlTests
     [Fact]
     public void DragsFollowTheFirstGrabAndTheWheelSteersTheHostsTurret()
     {
-        var (g, host, guest, guest2) = (Session(2), 0, 1, 2);
-        try
-        {
-            g[guest].Send("drag Turret/Fuse Dial 2 4 6 8");
-            g[host].WaitFor("[game] Fuse Dial: grab click");
-            g[guest2].WaitFor("[game] Fuse Dial: grab click");
-            g[guest2].Send("drag Turret/Fuse Dial 1");
-            g[host].WaitFor("guest #2 tried to grab " + Scene + "Turret/Fuse Dial, already held");
-            g[guest2].Send("let Turret/Fuse Dial").WaitFor("ControlSync: release " + Scene + "Turret/Fuse Dial");
-            g[guest].Send("let Turret/Fuse Dial");
-            g[host].WaitFor("[game] Fuse Dial: release click");
-            Settle(g[host], "dial Turret/Fuse Dial", "= 8.00");
-            Settle(g[guest2], "dial Turret/Fuse Dial", "= 8.00");
+        using var s = new Session(Debug, Debug, Debug);
+        var (g, host, guest, guest2) = (s.Games, 0, 1, 2);
+        g[guest].Send("drag Turret/Fuse Dial 2 4 6 8");
+        g[host].WaitFor("[game] Fuse Dial: grab click");
+        g[guest2].WaitFor("[game] Fuse Dial: grab click");
+        g[guest2].Send("drag Turret/Fuse Dial 1");
+        g[host].WaitFor("guest #2 tried to grab " + Scene + "Turret/Fuse Dial, already held");
+        g[guest2].Send("let Turret/Fuse Dial").WaitFor("ControlSync: release " + Scene + "Turret/Fuse Dial");
+        g[guest].Send("let Turret/Fuse Dial");
+        g[host].WaitFor("[game] Fuse Dial: release click");
+        Settle(g[host], "dial Turret/Fuse Dial", "= 8.00");
+        Settle(g[guest2], "dial Turret/Fuse Dial", "= 8.00");
 
-            // The guest holds the elevation lever while it turns the traverse wheel.
-            g[guest].Send("drag Turret/Elevation Lever 0.25").Send("wait 3").Send("drag Turret/Traverse Wheel 40 80 120 160 200").Send("wait 8")
-                .Send("let Turret/Traverse Wheel");
-            const string turret = "angle=50.00 desired=50.00 pos=(0.00, 0.00, 0.00) elevations=[15.00, 15.00]";
-            Settle(g[host], "turret:", turret);
-            Settle(g[guest], "turret:", turret);
+        // The guest holds the elevation lever while it turns the traverse wheel.
+        g[guest].Send("drag Turret/Elevation Lever 0.25").Send("wait 3").Send("drag Turret/Traverse Wheel 40 80 120 160 200").Send("wait 8")
+            .Send("let Turret/Traverse Wheel");
+        const string turret = "angle=50.00 desired=50.00 pos=(0.00, 0.00, 0.00) elevations=[15.00, 15.00]";
+        Settle(g[host], "turret:", turret);
+        Settle(g[guest], "turret:", turret);
 
-            // Leaving while holding the lever releases it everywhere.
-            g[guest].Send("key Delete");
-            g[host].WaitFor("[game] Elevation Lever: release click");
-            g[guest2].WaitFor("[game] Elevation Lever: release click");
-        }
-        finally { End(g); }
+        // Leaving while holding the lever releases it everywhere.
+        g[guest].Send("key Delete");
+        g[host].WaitFor("[game] Elevation Lever: release click");
+        g[guest2].WaitFor("[game] Elevation Lever: release click");
     }
 
     [Fact]
     public void InASessionPausesAreSkippedAndTheirReleasesAbsorbed()
     {
-        var g = Session(1);
-        try
-        {
-            const string running = "pause: timeScale=1.00 requests=0 global=0 toggled=False focusLost=False";
-            foreach (var c in new[] { "pause", "pause global", "pause toggle", "focus off", "timepause on" }) g[0].Send(c);
-            Assert.Contains(running, g[0].Block("state"));
-            foreach (var c in new[] { "unpause", "unpause global", "focus on", "timepause off" }) g[0].Send(c);
-            Assert.Contains(running, g[0].Block("state"));
+        using var s = new Session(Debug, Debug);
+        var g = s.Games;
+        const string running = "pause: timeScale=1.00 requests=0 global=0 toggled=False focusLost=False";
+        foreach (var c in new[] { "pause", "pause global", "pause toggle", "focus off", "timepause on" }) g[0].Send(c);
+        Assert.Contains(running, g[0].Block("state"));
+        foreach (var c in new[] { "unpause", "unpause global", "focus on", "timepause off" }) g[0].Send(c);
+        Assert.Contains(running, g[0].Block("state"));
 
-            g[0].Send("key Delete").WaitFor("Disconnected");
-            foreach (var c in new[] { "pause", "focus off", "timepause on" }) g[0].Send(c);
-            Assert.Contains("pause: timeScale=0.00 requests=2 global=0 toggled=False focusLost=True", g[0].Block("state"));
-        }
-        finally { End(g); }
+        g[0].Send("key Delete").WaitFor("Disconnected");
+        foreach (var c in new[] { "pause", "focus off", "timepause on" }) g[0].Send(c);
+        Assert.Contains("pause: timeScale=0.00 requests=2 global=0 toggled=False focusLost=True", g[0].Block("state"));
     }
 
     [Fact]

@@ -3,40 +3,6 @@ using System.Text.RegularExpressions;
 
 namespace NestCoop.Tests;
 
-/// <summary>A host (the first) and guests (the rest) started side by side, each joined in turn.</summary>
-sealed class Session : IDisposable
-{
-    public readonly Game[] Games;
-
-    public Session(params string[] prefs)
-    {
-        int port = Game.FreePort();
-        var starts = prefs.Select(p => Task.Run(() => new Game(port, p))).ToArray();
-        Games = starts.Select(t => t.Result).ToArray();
-        Games[0].Send("key Home").WaitFor("Hosting on");
-        for (int i = 1; i < Games.Length; i++)
-        {
-            Games[i].Send("key End").WaitFor("Connected to host");
-            Games[0].WaitFor($"Guest #{i} joined");
-        }
-    }
-
-    public void Dispose() { foreach (var g in Games) g.Dispose(); }
-}
-
-static class Polling
-{
-    /// <summary>The game's state once it shows what is asked for, or the last one after 10 s (a busy machine is slow).</summary>
-    public static string StateWhen(this Game g, Func<string, bool> ok)
-    {
-        string s = g.Block("state");
-        for (var until = DateTime.UtcNow.AddSeconds(10); !ok(s) && DateTime.UtcNow < until;) s = g.Block("state");
-        return s;
-    }
-
-    public static string StateWith(this Game g, string text) => g.StateWhen(s => s.Contains(text));
-}
-
 /// <summary>Job 14: shots, entities, turret moves and valve damage are the host's.</summary>
 public class CombatTests
 {

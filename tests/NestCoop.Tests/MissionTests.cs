@@ -5,36 +5,17 @@ namespace NestCoop.Tests;
 /// <summary>Jobs 12, 13 and 18: mission sync, checkpoints and the leaderboard guard, through started instances.</summary>
 public class MissionTests
 {
-    /// <summary>A host and a guest joined to it (both started at once).</summary>
-    static (Game host, Game guest) Session(int port)
-    {
-        var starting = Task.Run(() => new Game(port));
-        var guest = new Game(port);
-        var host = starting.Result;
-        host.Send("key Home").WaitFor("Hosting on");
-        guest.Send("key End");
-        host.WaitFor("joined");
-        return (host, guest);
-    }
-
-    /// <summary>The mission, entity and leaderboard lines of `state`, read once its leaderboard line is out.</summary>
-    static string Mission(Game g)
-    {
-        g.Send("state").WaitFor("> state");
-        g.WaitFor("  leaderboard:");
-        string log = g.Log;
-        return string.Join("\n", log[log.LastIndexOf("> state")..].Split('\n')
-            .Where(l => l.StartsWith("  mission:") || l.StartsWith("  entity ") || l.StartsWith("  leaderboard:")));
-    }
+    /// <summary>The mission, entity and leaderboard lines of `state`.</summary>
+    static string Mission(Game g) => string.Join("\n", g.Block("state").Split('\n')
+        .Where(l => l.StartsWith("  mission:") || l.StartsWith("  entity ") || l.StartsWith("  leaderboard:")));
 
     static string Layout(string mission) => Regex.Replace(mission, "  (mission|leaderboard):.*", "");
 
     [Fact]
     public void TheHostsMissionsAndVerdictsReachTheGuestWhoseOwnAreHeldBack()
     {
-        int port = Game.FreePort();
-        var (host, guest) = Session(port);
-        using var h = host; using var g = guest;
+        using var s = new Session("", "");
+        var (host, guest) = (s.Games[0], s.Games[1]);
         host.Send("mission OP1 M1");
         guest.WaitFor("mission M1 running");
         string first = Mission(host);
@@ -72,9 +53,8 @@ public class MissionTests
     [Fact]
     public void GuestsGetTheHostsCheckpointOnResumeOnRequestAndOnJoining()
     {
-        int port = Game.FreePort();
-        var (host, guest) = Session(port);
-        using var h = host; using var g = guest;
+        using var s = new Session("", "");
+        var (host, guest) = (s.Games[0], s.Games[1]);
         host.Send("mission OP1 M2").Send("entity E2 Destroyed 0 0").Send("save").Send("entity E3 Spotted").Send("resume");
         guest.WaitFor("waiting for its checkpoint");
         guest.Send("screen").WaitFor("Host is loading a checkpoint");
@@ -88,7 +68,7 @@ public class MissionTests
         guest.WaitFor("checkpoint restored: M2");
         Assert.Equal(saved, Mission(guest));
 
-        using var late = new Game(port);
+        using var late = new Game(s.Port);
         late.Send("key End").WaitFor("checkpoint restored: M2");
         Assert.Equal(saved, Mission(late));
     }
@@ -96,9 +76,8 @@ public class MissionTests
     [Fact]
     public void ARunTouchedByASessionSubmitsNothingUntilASoloMissionStarts()
     {
-        int port = Game.FreePort();
-        var (host, guest) = Session(port);
-        using var h = host; using var g = guest;
+        using var s = new Session("", "");
+        var (host, guest) = (s.Games[0], s.Games[1]);
         host.Send("mission OP1 M1").Send("entity E1 Destroyed").Send("finish");
         guest.WaitFor("mission M1 finished");
         Assert.Contains("leaderboard: optOut=True submits=0", Mission(host));
