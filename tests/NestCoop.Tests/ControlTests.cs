@@ -63,7 +63,8 @@ public class ControlTests
         g[guest2].Send("drag Turret/Fuse Dial 1");
         g[host].WaitFor("guest #2 tried to grab " + Scene + "Turret/Fuse Dial, already held");
         g[guest2].Send("let Turret/Fuse Dial").WaitFor("ControlSync: release " + Scene + "Turret/Fuse Dial");
-        g[guest].Send("let Turret/Fuse Dial");
+        // Half a second later, so the refused release reaches the host while the dial is still held.
+        g[guest].Send("wait 30").Send("let Turret/Fuse Dial");
         g[host].WaitFor("[game] Fuse Dial: release click");
         Settle(g[host], "dial Turret/Fuse Dial", "= 8.00");
         Settle(g[guest2], "dial Turret/Fuse Dial", "= 8.00");
