@@ -5,8 +5,6 @@ public class ControlTests
 {
     const string Scene = "Master Turret Scene:";
 
-    const string Debug = "DebugLog = true";
-
     /// <summary>The state line starting with the prefix, once it contains the text (within 10 s).</summary>
     static void Settle(Game g, string prefix, string text)
     {
@@ -17,7 +15,7 @@ public class ControlTests
     [Fact]
     public void ButtonPressesReachEveryoneWithThePressersOutcome()
     {
-        using var s = new Session(Debug, Debug, Debug);
+        using var s = new Session(Game.Debug, Game.Debug, Game.Debug);
         var (g, host, guest, guest2) = (s.Games, 0, 1, 2);
         g[host].Send("click Turret/Panel/Fire Button");
         string sent = g[host].WaitFor("Net: sent press " + Scene + "Turret/Panel/Fire Button");
@@ -41,8 +39,8 @@ public class ControlTests
     public void ReloadStatesFollowTheHostAndReachALateGuest()
     {
         int port = Game.FreePort();
-        using var host = new Game(port, Debug);
-        using var guest = new Game(port, Debug);
+        using var host = new Game(port, Game.Debug);
+        using var guest = new Game(port, Game.Debug);
         host.Send("key Home").Send("reload Turret/Stove 2").WaitFor("sent reload state");
         guest.Send("key End").WaitFor("reload " + Scene + "Turret/Stove corrected 0 -> 2 (host)");
         guest.Send("reload Turret/Reload Lever 1").WaitFor("Turret/Reload Lever 0 -> 1");
@@ -55,7 +53,7 @@ public class ControlTests
     [Fact]
     public void DragsFollowTheFirstGrabAndTheWheelSteersTheHostsTurret()
     {
-        using var s = new Session(Debug, Debug, Debug);
+        using var s = new Session(Game.Debug, Game.Debug, Game.Debug);
         var (g, host, guest, guest2) = (s.Games, 0, 1, 2);
         g[guest].Send("drag Turret/Fuse Dial 2 4 6 8");
         g[host].WaitFor("[game] Fuse Dial: grab click");
@@ -85,7 +83,7 @@ public class ControlTests
     [Fact]
     public void InASessionPausesAreSkippedAndTheirReleasesAbsorbed()
     {
-        using var s = new Session(Debug, Debug);
+        using var s = new Session(Game.Debug, Game.Debug);
         var g = s.Games;
         const string running = "pause: timeScale=1.00 requests=0 global=0 toggled=False focusLost=False";
         foreach (var c in new[] { "pause", "pause global", "pause toggle", "focus off", "timepause on" }) g[0].Send(c);

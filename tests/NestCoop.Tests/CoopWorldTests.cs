@@ -9,7 +9,7 @@ public class CombatTests
     [Fact]
     public void TheHostDecidesShotsEntitiesMovesAndValves()
     {
-        using var s = new Session("", "DebugLog = true");
+        using var s = new Session("", Game.Debug);
         var (host, guest) = (s.Games[0], s.Games[1]);
         host.Send("mission OP1 M1");
         guest.WaitFor("mission M1 running");
@@ -88,12 +88,10 @@ public class AvatarTests
 /// <summary>Job 17: items lie the same way everywhere, carried ones hidden, records left alone.</summary>
 public class ItemSyncTests
 {
-    const string Debug = "DebugLog = true";
-
     [Fact]
     public void ItemsLieAlikeOnEveryMachineAndCarriedOnesAreHidden()
     {
-        using var s = new Session(Debug, Debug, Debug);
+        using var s = new Session(Game.Debug, Game.Debug, Game.Debug);
         var (host, guest, third) = (s.Games[0], s.Games[1], s.Games[2]);
 
         host.Send("item Items/Card Deck/Record surface");

@@ -3,14 +3,12 @@ namespace NestCoop.Tests;
 /// <summary>Job 20: the debug tools (DebugLog on), through started instances. The Steam check is in SteamTests.</summary>
 public class DebugToolTests
 {
-    const string Debug = "DebugLog = true";
-
     static string Recon(Game g, string file) => File.ReadAllText(Path.Combine(g.Dir, "UserData", "NestCoop", "recon", file));
 
     [Fact]
     public void APatchsFirstHitIsLoggedOnceAndOnlyWithDebugLog()
     {
-        using var g = new Game(Game.FreePort(), Debug);
+        using var g = new Game(Game.FreePort(), Game.Debug);
         using var quiet = new Game(Game.FreePort());
         g.Send("click Turret/Panel/Fire Button").Send("click Turret/Panel/Fire Button");
         g.WaitFor("FIRST HIT LookAtTarget.OnClickDown Master Turret Scene:Turret/Panel/Fire Button");
@@ -22,7 +20,7 @@ public class DebugToolTests
     [Fact]
     public void ReplayKeyPressesTheLastButtonAgainAsRemoteAndSendsNothing()
     {
-        using var s = new Session(Debug, Debug);
+        using var s = new Session(Game.Debug, Game.Debug);
         var (host, guest) = (s.Games[0], s.Games[1]);
         host.Send("key Backslash").WaitFor("Replay: press a button in-game first.");
         host.Send("click Turret/Panel/Fire Button");
@@ -35,7 +33,7 @@ public class DebugToolTests
     [Fact]
     public void MissionReplayKeyStartsTheLastMissionAgainThroughTheGuestPath()
     {
-        using var g = new Game(Game.FreePort(), Debug);
+        using var g = new Game(Game.FreePort(), Game.Debug);
         g.Send("key Insert").WaitFor("Mission replay: start a mission first.");
         g.Send("mission OP1 M1").Send("map").WaitFor("SetPhase -> OperationMap");
         g.Send("key Insert").WaitFor("MissionSync: apply (debug replay) MissionActive op='OP1' mission='M1'");
@@ -46,7 +44,7 @@ public class DebugToolTests
     [Fact]
     public void CheckpointTestKeyReloadsTheRunningMissionFromItsCapture()
     {
-        using var g = new Game(Game.FreePort(), Debug);
+        using var g = new Game(Game.FreePort(), Game.Debug);
         g.Send("mission OP2 M3").Send("entity E2 Destroyed 0 0").Send("key RightBracket");
         g.WaitFor("Snapshot: debug round trip");
         g.WaitFor("checkpoint restored: M3");
@@ -56,7 +54,7 @@ public class DebugToolTests
     [Fact]
     public void ItemReplayKeyPutsTheLastItemMovedTwiceBack()
     {
-        using var s = new Session(Debug, Debug);
+        using var s = new Session(Game.Debug, Game.Debug);
         var host = s.Games[0];
         host.Send("item Items/Card Deck/Range Card surface Items/Map Table 0.2 0.1").WaitFor("ItemSync: sent msi:range-card surface");
         host.Send("item Items/Map Table/Range Card slot").WaitFor("ItemSync: sent msi:range-card slot");
@@ -67,7 +65,7 @@ public class DebugToolTests
     [Fact]
     public void UiDumpKeyWritesTheFourRootsWithTheirComponentsAndTexts()
     {
-        using var g = new Game(Game.FreePort(), Debug);
+        using var g = new Game(Game.FreePort(), Game.Debug);
         g.Send("key PageDown").WaitFor("UI dump:");
         string dump = Recon(g, "ui-dump.txt");
         foreach (var root in new[] { "Clipboard Menu", "Clipboard Main Menu", "Table Lamp", "Requisition Console" })
@@ -89,7 +87,7 @@ public class DebugToolTests
     [Fact]
     public void ProbeTurretLogsTheWheelOnBothSidesOfADrag()
     {
-        const string probe = Debug + "\nProbeTurret = true";
+        const string probe = Game.Debug + "\nProbeTurret = true";
         using var s = new Session(probe, probe);
         var (host, guest) = (s.Games[0], s.Games[1]);
         guest.Send("drag Turret/Traverse Wheel 40 80 120").Send("wait 30").Send("let Turret/Traverse Wheel");

@@ -29,6 +29,9 @@ sealed class Game : IDisposable
         return ((IPEndPoint)s.LocalEndPoint!).Port;
     }
 
+    /// <summary>The preference that turns the mod's debug logging and debug keys on.</summary>
+    public const string Debug = "DebugLog = true";
+
     public readonly string Dir;
     readonly Process process;
     readonly List<string> lines = new();

@@ -90,7 +90,7 @@ public class SteamTests
     public void AJoinRequestLeavesTheSessionAndTheLaunchJoinStringJoins()
     {
         Player alice = New("Alice"), bob = New("Bob"), carol = New("Carol");
-        using var a = Start(alice, [bob, carol], "DebugLog = true");
+        using var a = Start(alice, [bob, carol], Game.Debug);
         a.Send("key Home").WaitFor("Hosting via Steam");
         using var b = Start(bob, [alice], args: $"+nestcoop_join {alice.Id}");
         b.WaitFor($"Steam: connected Alice ({alice.Id})");
