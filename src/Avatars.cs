@@ -149,9 +149,10 @@ internal static class Avatars
         // A Root destroyed outside Remove compares equal to null here, so the avatar is rebuilt.
         if (avatars.TryGetValue(id, out var existing) && existing.Root != null) return existing;
 
+        GameObject root = null;
         try
         {
-            var root = new GameObject($"NestCoop Avatar {id}");
+            root = new GameObject($"NestCoop Avatar {id}");
             // The avatar survives scene loads and is removed only through Remove.
             Object.DontDestroyOnLoad(root);
 
@@ -195,6 +196,8 @@ internal static class Avatars
         }
         catch (System.Exception ex)
         {
+            // A half-built root would outlive scene loads, and the next pose builds another.
+            if (root != null) Object.Destroy(root);
             Mod.Log.Error($"Avatars: could not create avatar: {ex}");
             return null;
         }

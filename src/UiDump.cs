@@ -80,7 +80,8 @@ internal static class UiDump
     static void Walk(System.Text.StringBuilder sb, Transform t, int depth)
     {
         // Past the cap, the node and its subtree are left out without any marker.
-        if (++nodes > MaxNodes) return;
+        if (nodes >= MaxNodes) return;
+        nodes++;
         string pad = new string(' ', depth * 2);
         var go = t.gameObject;
         var comps = new List<string>();
