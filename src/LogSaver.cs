@@ -65,14 +65,14 @@ namespace NestCoop
             var header = new StringBuilder();
             header.AppendLine("==== NestCoop session log ====");
             header.AppendLine($"Saved:      {DateTime.Now:yyyy-MM-dd HH:mm:ss}  (session ended: {why})");
-            header.AppendLine($"NestCoop:   {"0.9.10"}   key {VersionCheck.Key}");
+            header.AppendLine($"NestCoop:   {Mod.Version}   key {VersionCheck.Key}");
             header.AppendLine($"Role:       {role}   transport {Mod.TransportName.Value}");
             header.AppendLine($"Players:    {(players.Length > 0 ? players : "(none connected at the end)")}");
             header.AppendLine($"Session:    {sessionStart:HH:mm:ss} – {DateTime.Now:HH:mm:ss} ({(DateTime.Now - sessionStart).TotalMinutes:0.#} min)");
             header.AppendLine("==== MelonLoader Latest.log ====");
 
             // Named by session start time and role, so logs sort by when the session began.
-            string name = $"{sessionStart:yyyy-MM-dd_HH-mm-ss}_{role}_v{"0.9.10"}.log";
+            string name = $"{sessionStart:yyyy-MM-dd_HH-mm-ss}_{role}_v{Mod.Version}.log";
             string dest = Path.Combine(Folder, name);
             File.WriteAllText(dest, header + log, new UTF8Encoding(false));
             Mod.Log.Msg("LogSaver: session log saved to " + dest);

@@ -218,7 +218,7 @@ namespace NestCoop
         public static void OnLocalFinish()
         {
             if (Net.Role != Role.Host || !Net.CanSend) return;
-            Net.Broadcast(Net.Write(MsgType.MissionEvent, w => { w.Write((byte)1); }));
+            Net.Broadcast(Net.Write(MsgType.MissionEvent, w => { w.Write((byte)EventKind.Finish); }));
             Mod.Log.Msg($"MissionSync: sent FinishMission");
         }
 

@@ -19,7 +19,7 @@ internal static class VersionCheck
     /// Built once and cached. Example: game version 1.2 with a known GUID gives
     /// "NestCoop|0.9.10|1.2/" followed by 8 GUID characters.
     /// </summary>
-    public static string Key => key ??= "NestCoop|0.9.10|" + GameBuild;
+    public static string Key => key ??= Prefix + Mod.Version + "|" + GameBuild;
 
     /// <summary>The game's version, plus the first 8 characters of its build GUID when known.</summary>
     public static string GameBuild

@@ -45,7 +45,7 @@ internal static class CoopMenu
     public static Role Role => Net.Role;
     public static bool Connected => Net.Active;
     public static bool UsingSteam => Net.UseSteam;
-    public static string Version => "0.9.10";
+    public static string Version => Mod.Version;
 
     public static System.Collections.Generic.IEnumerable<(int id, string name)> Peers => Net.Peers;
 

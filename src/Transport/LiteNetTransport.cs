@@ -60,7 +60,7 @@ internal sealed class LiteNetTransport : ITransport
             // fourth joiner is refused.
             if (idOf.Count + 1 >= Mod.MaxPlayers.Value)
             {
-                req.Reject(System.Text.Encoding.UTF8.GetBytes("NestCoop|FULL"));
+                req.Reject(System.Text.Encoding.UTF8.GetBytes(VersionCheck.Full));
                 Mod.Log.Msg("Net: rejected a joiner (session full)");
             }
             else req.Accept();
@@ -95,7 +95,7 @@ internal sealed class LiteNetTransport : ITransport
                 {
                     // This must match the text Kick sends byte for byte. A decode error leaves the
                     // generic reason.
-                    if (System.Text.Encoding.UTF8.GetString(info.AdditionalData.GetRemainingBytes()) == "NestCoop|KICKED")
+                    if (System.Text.Encoding.UTF8.GetString(info.AdditionalData.GetRemainingBytes()) == VersionCheck.Kicked)
                         why = "removed you from the session";
                 }
                 catch { }
@@ -118,7 +118,7 @@ internal sealed class LiteNetTransport : ITransport
     public void Kick(int peer)
     {
         if (peerOf.TryGetValue(peer, out var np))
-            np.Disconnect(System.Text.Encoding.UTF8.GetBytes("NestCoop|KICKED"));
+            np.Disconnect(System.Text.Encoding.UTF8.GetBytes(VersionCheck.Kicked));
     }
 
     public bool IsRunning => manager.IsRunning;

@@ -202,12 +202,12 @@ internal sealed class SteamTransport : ITransport
                         SendControl(from, Ctl.Reject, key);
                         break;
                     }
-                    if (kicked.Contains(from)) { SendControl(from, Ctl.Reject, "NestCoop|KICKED"); break; }
+                    if (kicked.Contains(from)) { SendControl(from, Ctl.Reject, VersionCheck.Kicked); break; }
                     // The +1 counts the host. With MaxPlayers 4 and 3 guests, 3 + 1 >= 4 rejects.
                     // A peer that is already connected and repeats Hello is never counted as new.
                     if (!idOf.ContainsKey(from) && idOf.Count + 1 >= Mod.MaxPlayers.Value)
                     {
-                        SendControl(from, Ctl.Reject, "NestCoop|FULL");
+                        SendControl(from, Ctl.Reject, VersionCheck.Full);
                         break;
                     }
                     // Welcome is resent for each repeated Hello because the joiner keeps sending
@@ -280,7 +280,7 @@ internal sealed class SteamTransport : ITransport
         kicked.Add(sid);
         Mod.Log.Msg($"Steam: kicked {SteamApi.NameOf(sid)} ({sid}); refused until hosting stops");
         // The reject goes out before Drop closes the session, so the joiner sees KICKED and stops.
-        SendControl(sid, Ctl.Reject, "NestCoop|KICKED");
+        SendControl(sid, Ctl.Reject, VersionCheck.Kicked);
         Drop(sid, "was removed by the host");
     }
 
