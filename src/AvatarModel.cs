@@ -76,7 +76,7 @@ internal static class AvatarModel
             }
             using var reader = new StreamReader(s);
 
-            var byName = new System.Collections.Generic.List<(Group info, System.Collections.Generic.List<Vector3> verts)>();
+            var parsed = new System.Collections.Generic.List<(Group info, System.Collections.Generic.List<Vector3> verts)>();
             System.Collections.Generic.List<Vector3> current = null;
             string line;
             while ((line = reader.ReadLine()) != null)
@@ -97,7 +97,7 @@ internal static class AvatarModel
                         Smoothness = F(p[6]),
                     };
                     current = new System.Collections.Generic.List<Vector3>();
-                    byName.Add((g, current));
+                    parsed.Add((g, current));
                 }
                 else if (p[0] == "t" && current != null && p.Length == 10)
                 {
@@ -110,7 +110,7 @@ internal static class AvatarModel
 
             var list = new System.Collections.Generic.List<Group>();
             int tris = 0;
-            foreach (var (info, verts) in byName)
+            foreach (var (info, verts) in parsed)
             {
                 // A group with no triangles is dropped, even the tinted one.
                 if (verts.Count == 0) continue;

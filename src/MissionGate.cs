@@ -39,7 +39,7 @@ namespace NestCoop
 
     [HarmonyPatch(typeof(MissionManager), nameof(MissionManager.StartOperation),
         new System.Type[] { typeof(OperationGraph), typeof(MissionGraph) })]
-    internal static class MM_StartOperation2
+    internal static class MM_StartOperation
     {
         private static bool Prefix()
         {
@@ -59,7 +59,7 @@ namespace NestCoop
 
     [HarmonyPatch(typeof(MissionManager), nameof(MissionManager.StartOperation),
         new System.Type[] { typeof(OperationGraph), typeof(MissionGraph), typeof(MissionSaveData) })]
-    internal static class MM_StartOperation3
+    internal static class MM_StartOperationFromCheckpoint
     {
         private static bool Prefix(MissionSaveData checkpoint)
         {

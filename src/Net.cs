@@ -336,9 +336,9 @@ namespace NestCoop
                     // Apply the sender's press with its outcome; the host relays it to the other guests.
                     case MsgType.ButtonPress:
                         {
-                            string bid = r.ReadString();
-                            var bmal = (LookAtTarget.MalfunctionType)r.ReadInt32();
-                            ApplyButtonPress(bid, bmal);
+                            string buttonId = r.ReadString();
+                            var malfunction = (LookAtTarget.MalfunctionType)r.ReadInt32();
+                            ApplyButtonPress(buttonId, malfunction);
                             // The original bytes are relayed unchanged, excluding the sender so it
                             // doesn't get its own press back.
                             if (Role == Role.Host) transport.Broadcast(data, true, from);   // relay to other guests

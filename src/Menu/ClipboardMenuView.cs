@@ -96,13 +96,13 @@ internal sealed class ClipboardMenuView : IMenuView
         toggler = clone.GetComponent<AnimatorBoolToggler>();
 
         // One command pad per action, cloned from the board's own Return button.
-        var template2 = returnBtn.gameObject;
+        var padTemplate = returnBtn.gameObject;
         // The template is deactivated so every pad is cloned inactive. Refresh shows only the pads
         // that get an item.
-        template2.SetActive(false);
+        padTemplate.SetActive(false);
         for (int i = 0; i < Slots; i++)
         {
-            var go = UnityEngine.Object.Instantiate(template2, panel);
+            var go = UnityEngine.Object.Instantiate(padTemplate, panel);
             go.name = "NestCoop Button " + i;
             var rt = go.GetComponent<RectTransform>();
             // Slot 0 sits at y 140 and slot 8 at 140 - 8 * 35 = -140.
@@ -117,7 +117,7 @@ internal sealed class ClipboardMenuView : IMenuView
             slots.Add((go, button, go.transform.Find("Text (TMP)")?.GetComponent<TextMeshProUGUI>()));
         }
         // The original Return button is removed, leaving only the numbered pads.
-        UnityEngine.Object.DestroyImmediate(template2);
+        UnityEngine.Object.DestroyImmediate(padTemplate);
 
         // Passing false keeps the clone's local layout, matching the template under the same
         // parent.

@@ -243,9 +243,9 @@ internal sealed class SteamTransport : ITransport
                 break;
 
             case Ctl.Pong:
-                if (long.TryParse(text, out long st))
+                if (long.TryParse(text, out long sentMs))
                 {
-                    float sample = clock.ElapsedMilliseconds - st;
+                    float sample = clock.ElapsedMilliseconds - sentMs;
                     // The first sample is taken as is. After that the weights are 0.7 for the old
                     // value and 0.3 for the new one, so an old value of 100 ms and a sample of 200
                     // ms give 130 ms.
