@@ -246,7 +246,7 @@ internal static class ControlSync
         {
             if (!c.Alive) continue;
             var v = c.Get();
-            // Sent as important, ignoring LastSent and who holds the control, so the guest starts
+            // Sent reliably, ignoring LastSent and who holds the control, so the guest starts
             // from the host's full set of values.
             Net.SendTo(peer, Net.Write(MsgType.ControlValue, w => { w.Write(c.Id); w.Write(v); }), true);
             n++;

@@ -85,8 +85,7 @@ namespace NestCoop
                 // fires.
                 if (!System.Enum.TryParse<Key>(keyName, true, out var key))
                     return false;
-                var control = keyboard[key];
-                return control.wasPressedThisFrame;
+                return keyboard[key].wasPressedThisFrame;
             }
             catch (Exception ex)
             {

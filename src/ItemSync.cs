@@ -49,7 +49,7 @@ namespace NestCoop
             // Keyed by native pointer, so several release patches firing for one drop collapse
             // into a single send. Each call pushes the deadline back: a release at t=10.00 sends
             // at the first Update at or after 10.35.
-            pending[((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)item).Pointer] =
+            pending[item.Pointer] =
                 (item, Time.unscaledTime + 0.35f);
         }
 
@@ -190,7 +190,7 @@ namespace NestCoop
 
         private static void SetHidden(DraggableItem item, bool hide)
         {
-            var ptr = ((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)item).Pointer;
+            var ptr = item.Pointer;
             // Does nothing when the item is already in the requested state, so the hidden set and
             // the renderer and collider states stay in step.
             if (hide == hidden.Contains(ptr))
@@ -219,7 +219,7 @@ namespace NestCoop
             // Only items still in the scene are unhidden; the set is then cleared either way.
             foreach (var item in AllItems())
             {
-                if (item != null && hidden.Contains(((Il2CppInterop.Runtime.InteropTypes.Il2CppObjectBase)item).Pointer))
+                if (item != null && hidden.Contains(item.Pointer))
                     SetHidden(item, false);
             }
             hidden.Clear();

@@ -152,8 +152,7 @@ internal sealed class SteamTransport : ITransport
         // already called Stop.
         for (int budget = 0; budget < 256 && running; budget++)
         {
-            byte[] pkt;
-            pkt = SteamApi.Read(out var from);
+            byte[] pkt = SteamApi.Read(out var from);
             if (pkt == null) break;
             if (pkt.Length == 0) continue;
 
